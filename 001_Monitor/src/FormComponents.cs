@@ -148,7 +148,7 @@ namespace Monitor
 
 			mId_CMsgSystemInfo = CMatrixSubsystem.Subscribe(new CEventSysInfo(),
 				new CControlMethodMessageHandler(new ProcessHandle(Handler_EventSysInfoChanged), this, false),
-				CMatrixSubsystem.ESubscriptionType.Wanted);
+				CMatrixSubsystem.ESubscriptionType.Event);
 
 			FormComponents.CComponentGrid lGrid = new CComponentGrid(this.dataGridComponents, imageListStates);
 
@@ -235,6 +235,10 @@ namespace Monitor
 						}
 					}
 				}
+
+				// The grid is bound anew, so it builds its rows for the changed table.
+				dataGridComponents.DataSource = null;
+				dataGridComponents.DataSource = dataTableComponents;
 			}
 		}
 

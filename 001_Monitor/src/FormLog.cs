@@ -9,8 +9,6 @@ using System.Threading;
 using braroria;
 using braroria.pl;
 using braroria.Paint;
-using zx.Streaming;
-using zx.Streaming.Transport;
 using braroria.matrix;
 using braroria.matrix.log;
 
@@ -76,13 +74,13 @@ namespace Monitor
                 !checkBoxSeverityError.Checked)
             {
                 if (checkBoxSeveritySuccess.Checked)
-                    Functions.AddStringPart(ref Severities, ((int)CClient.CSeverity.Success).ToString(), ",");
+                    Functions.AddStringPart(ref Severities, ((int)TSeverities.LOG_SUCCESS).ToString(), ",");
                 if (checkBoxSeverityInfo.Checked)
-                    Functions.AddStringPart(ref Severities, ((int)CClient.CSeverity.Info).ToString(), ",");
+                    Functions.AddStringPart(ref Severities, ((int)TSeverities.LOG_INFO).ToString(), ",");
                 if (checkBoxSeverityWarning.Checked)
-                    Functions.AddStringPart(ref Severities, ((int)CClient.CSeverity.Warning).ToString(), ",");
+                    Functions.AddStringPart(ref Severities, ((int)TSeverities.LOG_WARNING).ToString(), ",");
                 if (checkBoxSeverityError.Checked)
-                    Functions.AddStringPart(ref Severities, ((int)CClient.CSeverity.Error).ToString(), ",");
+                    Functions.AddStringPart(ref Severities, ((int)TSeverities.LOG_ERROR).ToString(), ",");
             }
             if (!mLogClient.OpenSession(textBoxFilterMessageIDs.Text, Severities, textBoxFilterComponents.Text, 
                 textBoxFilterHosts.Text, ref Error))

@@ -39,6 +39,8 @@ namespace braroria.Paint
 
                 // add columns
                 DataTable lTable = (DataTable)(mDataGrid.DataSource);
+                // A read-only grid offers no row for new entries.
+                lTable.DefaultView.AllowNew = false;
                 // Only columns with a non-empty caption get a style, so columns with an empty
                 // caption are not shown by this style.
                 for (int i = 0; i < lTable.Columns.Count; i++)

@@ -43,18 +43,7 @@ namespace braroria.matrix
       // cannot fire on its first idle wait.
       mStartedEvent.Set();
 
-			// Registracija standardnih CDataContainer tipova
-	    CDataContainer.RegisterDataType("void",   new CDataContainerCreator());
-	    // These type names are the keys that deserialization looks up, so they must be registered
-	    // before any message can arrive and be parsed.
-	    CDataContainer.RegisterDataType("branch", new CBranchDataContainerCreator());
-	    CDataContainer.RegisterDataType("long",   new CLongDataContainerCreator());
-	    CDataContainer.RegisterDataType("int64",  new CInt64DataContainerCreator());
-	    CDataContainer.RegisterDataType("bool",   new CBoolDataContainerCreator());
-	    CDataContainer.RegisterDataType("double", new CDoubleDataContainerCreator());
-	    CDataContainer.RegisterDataType("string", new CStringDataContainerCreator());
-	    CDataContainer.RegisterDataType("date",   new CDateTimeDataContainerCreator());
-	    CDataContainer.RegisterDataType("uid",    new CUIDDataContainerCreator());
+      RegisterDataTypes();
 
 			// Start cs matrix
 			mSystemInfo = new CPlSystemInfo("");
@@ -65,7 +54,8 @@ namespace braroria.matrix
 			// Start the message processing procedure
 
 			mStoppingEvent.Reset();
-			// Both events are reset before the processor thread is launched; otherwise a stop
+			mMessageProcessor.StopEvent.Reset();
+			// The events are reset before the processor thread is launched; otherwise a stop
 			// signal left from a previous cycle would end the new loop at once.
 			mStoppedEvent.Reset();
 
@@ -81,6 +71,23 @@ namespace braroria.matrix
       // subscriptions have to exist before the first blocking request.
       Subscribe(new CEventMethodCallResult(), new ProcessHandle(Handler_EventMethodCallResult), ESubscriptionType.Event);
       Subscribe(new CEventMessage("CEventRefreshResponse"), new ProcessHandle(Handler_MessageRefreshResponse), ESubscriptionType.Event);
+		}
+
+		//----------------------------------------------------------------------
+		public static void RegisterDataTypes()
+		{
+			// Registracija standardnih CDataContainer tipova
+	    CDataContainer.RegisterDataType("void",   new CDataContainerCreator());
+	    // These type names are the keys that deserialization looks up, so they must be registered
+	    // before any message can arrive and be parsed.
+	    CDataContainer.RegisterDataType("branch", new CBranchDataContainerCreator());
+	    CDataContainer.RegisterDataType("long",   new CLongDataContainerCreator());
+	    CDataContainer.RegisterDataType("int64",  new CInt64DataContainerCreator());
+	    CDataContainer.RegisterDataType("bool",   new CBoolDataContainerCreator());
+	    CDataContainer.RegisterDataType("double", new CDoubleDataContainerCreator());
+	    CDataContainer.RegisterDataType("string", new CStringDataContainerCreator());
+	    CDataContainer.RegisterDataType("date",   new CDateTimeDataContainerCreator());
+	    CDataContainer.RegisterDataType("uid",    new CUIDDataContainerCreator());
 		}
 
 		//----------------------------------------------------------------------

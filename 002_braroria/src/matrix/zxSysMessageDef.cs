@@ -195,16 +195,6 @@ namespace braroria.matrix
     }
 	};
 
-  // Состояния сессии
-  public enum TComponentState
-  {
-    STATE_ERROR = 0,
-    STATE_STOPPED = 1,
-    STATE_STARTED = 2,
-    STATE_IDLE = 3,
-    STATE_INITIALIZED = 4,
-  }
-
   public class SysEvent
   {
     // Перечисление

@@ -89,8 +89,8 @@ namespace braroria.pl
         public const string TypeUID = "uid";
 
         /// <summary>
-        /// Creator registry shared across the process; registering a type name twice throws from
-        /// Add.
+        /// Creator registry shared across the process; registering a type name again replaces its
+        /// creator, so a later Start can register the types once more.
         /// </summary>
         static Hashtable mCreators = new Hashtable();
 
@@ -143,7 +143,7 @@ namespace braroria.pl
         {
             lock (mCreators)
             {
-                mCreators.Add(aType, aCreator);
+                mCreators[aType] = aCreator;
             }
         }
 
