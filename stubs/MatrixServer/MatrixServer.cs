@@ -53,6 +53,7 @@ namespace MatrixServer
 			int lColon = lSetting.LastIndexOf(':');
 			mPort = Convert.ToInt32(lSetting.Substring(lColon + 1));
 			TcpListener lListener = new TcpListener(Dns.GetHostAddresses(lSetting.Substring(0, lColon))[0], mPort);
+			lListener.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
 			lListener.Start();
 			Console.WriteLine("Matrix server stand-in listening on " + lSetting);
 			new Thread(CheckTimeouts) { IsBackground = true }.Start();
