@@ -85,6 +85,7 @@ namespace Tests
 			Assert.True(CMatrixSubsystem.WaitForComponentInit("Tests", 5000));
 			Assert.False(CMatrixSubsystem.WaitForComponentInit("Nobody", 0));
 			CMatrixSubsystem.SetComponentState(TComponentState.STATE_STARTED);
+			Assert.True(CMatrixSubsystem.WaitForComponent("Tests", TComponentState.STATE_STARTED, 5000));
 		}
 
 		[Fact]

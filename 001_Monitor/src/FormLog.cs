@@ -333,9 +333,11 @@ namespace Monitor
             new CPositionSaver(Text, this, FormMain.ControlSaver);
             Grid.Register(Text, FormMain.ControlSaver);
 
+            // The handler runs on a thread of its own and then on this window's thread, so the
+            // message thread stays free to deliver the results of the requests it makes.
             mId_CEventComponentComponentStateChanged = CMatrixSubsystem.Subscribe(
-                new CEventComponentComponentStateChanged(), new ProcessHandle(
-                Handler_CEventComponentComponentStateChanged));
+                new CEventComponentComponentStateChanged(), new CControlMethodMessageHandler(new ProcessHandle(
+                Handler_CEventComponentComponentStateChanged), this, true));
         }
 
         /// <summary>
@@ -380,7 +382,8 @@ namespace Monitor
                     if (aRecordsNumber < 0)
                         aRecordsNumber = 0;
 
-                    int CurrentRow = dataGridLog.CurrentRowIndex;
+                    // An empty table has no current row, whatever the grid reports.
+                    int CurrentRow = dataTableLog.Rows.Count > 0 ? dataGridLog.CurrentRowIndex : -1;
                     // If the last row was current, focus follows the new tail instead of staying
                     // on the old index.
                     bool LastRowIsCurrent = CurrentRow == dataTableLog.Rows.Count - 1;
@@ -885,6 +888,7 @@ namespace Monitor
 
         private void FormLog_Closing(object sender, System.ComponentModel.CancelEventArgs e)
         {
+            CMatrixSubsystem.Unsubscribe(mId_CEventComponentComponentStateChanged);
             mLogClient.CloseSession();
         }
 

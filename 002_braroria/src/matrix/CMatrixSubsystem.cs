@@ -603,9 +603,10 @@ namespace braroria.matrix
       mMessageProcessor.Wait();
 
       Trace("----THE MAIN WORKING THREAD HAS STOPPED----");
-      mStoppedEvent.Set();
-      // Clearing started last allows a later Start to run the full sequence again.
+      // Clearing started before stopped is signalled allows a Start right after Stop to run the
+      // full sequence again.
       mStartedEvent.Reset();
+      mStoppedEvent.Set();
     }
 
     //  ------  Sistemske poruke .............................................................
