@@ -33,6 +33,11 @@ namespace Tests
 			MatrixFixture.WaitFor(() => aServer.HasExited && CMatrixSubsystem.GetSystemInfo().FindComponent(LogServerName) == null);
 		}
 
+		static T Field<T>(object aObject, string aName)
+		{
+			return (T)aObject.GetType().GetField(aName, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(aObject);
+		}
+
 		[Fact]
 		public void LogClientOpensFetchesIsNotifiedAndCloses()
 		{
@@ -72,6 +77,42 @@ namespace Tests
 			Assert.Contains("Unknown log session", lError.ErrorMessage);
 			lErrors.CloseSession();
 			StopLogServer(lServer);
+		}
+
+		[Fact]
+		public void LogWindowOpensItsSessionWhenTheLogServerStarts()
+		{
+			MatrixFixture.UseLayoutFile();
+			{
+				Monitor.FormLog lWindow = new Monitor.FormLog();
+				lWindow.Show();
+				DataTable lTable = Field<DataTable>(lWindow, "dataTableLog");
+				StatusBarPanel lStatus = Field<StatusBarPanel>(lWindow, "statusBarPanelStatus");
+				Process lServer = StartLogServer();
+
+				MatrixFixture.WaitFor(() => lStatus.Text == "Connected" && lTable.Rows.Count == 5);
+				MatrixFixture.WaitFor(() =>
+				{
+					lWindow.Refresh();
+					return lTable.Select("Severity = 'Unknown'").Length == 0;
+				});
+				string[] lSeverities = { "Info", "Success", "Warning", "Error", "Info" };
+				for (int i = 0; i < 5; i++)
+					Assert.Equal(lSeverities[i], lTable.Rows[i]["Severity"]);
+				Assert.Equal("fourth", lTable.Rows[3]["Text"]);
+
+				lServer.StandardInput.WriteLine("Error|Tank|h3|400|live");
+				MatrixFixture.WaitFor(() => lTable.Rows.Count == 6);
+
+				Field<CheckBox>(lWindow, "checkBoxSeverityInfo").Checked = false;
+				Field<CheckBox>(lWindow, "checkBoxSeveritySuccess").Checked = false;
+				Field<Button>(lWindow, "buttonRefresh").PerformClick();
+				MatrixFixture.WaitFor(() => lTable.Rows.Count == 3);
+
+				StopLogServer(lServer);
+				MatrixFixture.WaitFor(() => lStatus.Text == "Connection lost");
+				lWindow.Close();
+			}
 		}
 	}
 }

@@ -45,6 +45,12 @@ namespace Tests
 			WaitFor(() => CMatrixSubsystem.IsConnected() && CMatrixSubsystem.GetSystemInfo().FindComponent("Tests") != null, aLine);
 		}
 
+		/// <summary>The windows' layout goes to a file of the test's own, not to the user's ini file.</summary>
+		public static void UseLayoutFile()
+		{
+			Monitor.FormMain.ControlSaver = new braroria.CControlSaver(new System.Windows.Forms.Form(), Path.GetTempFileName());
+		}
+
 		/// <summary>Runs one of the programs built beside the tests under Mono.</summary>
 		public static Process StartProgram(string aExe, string aArguments)
 		{

@@ -30,7 +30,7 @@ namespace Tests
 			}, CMatrixSubsystem.ESubscriptionType.Event);
 
 			Process lMonitor = MatrixFixture.StartProgram("Monitor.exe", "");
-			using (Monitor.FormMain lMain = new Monitor.FormMain())
+			MatrixFixture.UseLayoutFile();
 			{
 				Monitor.FormComponents lWindow = new Monitor.FormComponents();
 				lWindow.Show();

@@ -19,7 +19,6 @@ namespace MatrixServer
 	class CConnection
 	{
 		public Socket Socket;
-		public bool Registered;
 		public string Name = "", Version = "", HostName = "", SessionID = "", AppPath = "";
 		public int RunType, State, Port;
 		public DateTime StartTime;
@@ -117,12 +116,12 @@ namespace MatrixServer
 				aConn.StartTime = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc).AddMilliseconds(Convert.ToInt64(aStr[5]));
 				aConn.RunType = aN1;
 				aConn.Port = ((IPEndPoint)aConn.Socket.RemoteEndPoint).Port;
-				aConn.Registered = true;
 				bool lFirst = !mComponents.Exists(c => c.HostName == aConn.HostName);
 				mComponents.Add(aConn);
 				if (lFirst)
 					Broadcast(ComponentEvent(new CEventFirstComponentRegistered(), aConn));
-				SetState(aConn, aN2);
+				aConn.State = aN2;
+				Broadcast(SysInfo());
 				break;
 			case Kind.SUB:
 				int lIndex = aConn.Subscriptions.FindIndex(s => s[0] == aStr[0] && s[1] == aStr[1]);
@@ -254,7 +253,7 @@ namespace MatrixServer
 		static void SetState(CConnection aConn, int aState)
 		{
 			CEventComponentComponentStateChanged lEvent = new CEventComponentComponentStateChanged();
-			lEvent.Root.AddPropertyValue("OldState", aConn.Registered ? aConn.State : 0);
+			lEvent.Root.AddPropertyValue("OldState", aConn.State);
 			aConn.State = aState;
 			lEvent.Root.AddPropertyValue("NewState", aState);
 			Broadcast(ComponentEvent(lEvent, aConn));
