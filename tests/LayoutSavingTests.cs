@@ -14,7 +14,7 @@ namespace Tests
 	{
 		static Form MakeWindow(out DataGrid outGrid, out CGridPainter outPainter)
 		{
-			Form lForm = new Form { Name = "FormTest", Text = "Test 1", StartPosition = FormStartPosition.Manual };
+			Form lForm = new Form { Name = "FormTest", Text = "Test 1", StartPosition = FormStartPosition.Manual, AutoScaleBaseSize = new Size(5, 13) };
 			DataTable lTable = new DataTable("Table");
 			lTable.Columns.Add("A");
 			lTable.Columns.Add("B");
@@ -50,6 +50,7 @@ namespace Tests
 			Form lForm2 = MakeWindow(out lGrid, out lPainter);
 			new CPositionSaver(lForm2.Text, lForm2, lSaver2);
 			lPainter.Register(lForm2.Text, lSaver2);
+			lForm2.Show();
 			Assert.Equal(new Point(120, 130), lForm2.Location);
 			Assert.Equal(new Size(300, 200), lForm2.ClientSize);
 			Assert.Equal(77, lPainter.GetTableStyle().GridColumnStyles[1].Width);

@@ -154,7 +154,13 @@ namespace braroria
     {
         void RestoreIni(CIniFile.CSection aSection)
         {
-            CControlSaver.RestoreControlPosition(aSection, mControl);
+            // A form scales itself to its font when it is first shown, so a saved size is set
+            // after that; otherwise it would be scaled again on every start.
+            Form lForm = mControl as Form;
+            if (lForm != null && !lForm.Created)
+                lForm.Load += (aSender, aArgs) => CControlSaver.RestoreControlPosition(aSection, mControl);
+            else
+                CControlSaver.RestoreControlPosition(aSection, mControl);
         }
 
         void SaveIni(CIniFile.CSection aSection)
