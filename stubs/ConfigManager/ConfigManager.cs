@@ -47,6 +47,13 @@ namespace ConfigManager
 			return lNode;
 		}
 
+		/// <summary>The node the request names, or null; outParent is the branch that holds it.</summary>
+		static CPropertyList Node(CPropertyList aIn, out CPropertyList outParent, out string outLast)
+		{
+			outParent = Find(aIn, false, out outLast);
+			return outParent == null ? null : outParent.FindProperty(outLast);
+		}
+
 		static bool Browse(CPropertyList aIn, CPropertyList aOut, CError aError)
 		{
 			string lLast;
@@ -92,8 +99,8 @@ namespace ConfigManager
 			string lLast;
 			lock (mTree)
 			{
-				CPropertyList lParent = Find(aIn, false, out lLast);
-				CPropertyList lNode = lParent == null ? null : lParent.FindProperty(lLast);
+				CPropertyList lParent;
+				CPropertyList lNode = Node(aIn, out lParent, out lLast);
 				if (lNode == null || lNode.GetType() != aType)
 					return aError.Error(aIn.FindPropertyV(CManagerWrapper.PARAM_Name).DC.GetStringValue() + " not found") == 0;
 				lParent.DeleteProperty(lLast);
@@ -114,8 +121,8 @@ namespace ConfigManager
 			string lLast;
 			lock (mTree)
 			{
-				CPropertyList lParent = Find(aIn, false, out lLast);
-				CPropertyList lItem = lParent == null ? null : lParent.FindProperty(lLast);
+				CPropertyList lParent;
+				CPropertyList lItem = Node(aIn, out lParent, out lLast);
 				if (lItem == null || lItem.GetType() == "branch")
 					return aError.Error("Item " + aIn.FindPropertyV(CManagerWrapper.PARAM_Name).DC.GetStringValue() + " not found") == 0;
 				aOut.AddPropertyValue(CManagerWrapper.PARAM_Desc, lItem.FindPropertyV(CManagerWrapper.PARAM_Desc).DC.GetStringValue());
