@@ -2,7 +2,8 @@
 // of braroria's log client (matrix/log/CClient). Usage:
 //   mono LogServer.exe "<component name>" [records file]
 // Records come from the file and from every line written to standard input, one a line:
-//   Severity|Component|Host|MessageID|Text      (Severity: Info, Success, Warning or Error)
+//   Severity|Component|Host|MessageID|Text      (Severity: Info, Success, Warning or Error;
+//   MessageID: a number; a line whose ID is not one is skipped)
 // It stops at the end of its input or on Ctrl+C.
 using System;
 using System.Collections.Generic;
@@ -115,11 +116,17 @@ namespace LogServer
 		static void Log(string aLine)
 		{
 			string[] lFields = aLine.Split(new char[] { '|' }, 5);
+			int lID;
 			if (lFields.Length < 5)
 				return;
+			if (!int.TryParse(lFields[3], out lID))
+			{
+				Console.Error.WriteLine("Skipped, the message ID is not a number: " + aLine);
+				return;
+			}
 			CPlComponentDesc lComponent = CMatrixSubsystem.GetSystemInfo().FindComponent(lFields[1]);
 			CPropertyList lRecord = new CBranch();
-			lRecord.AddPropertyValue(CClient.LOGFLD_MessageID, Convert.ToInt32(lFields[3]));
+			lRecord.AddPropertyValue(CClient.LOGFLD_MessageID, lID);
 			lRecord.AddPropertyValue(CClient.LOGFLD_MessageSeverity, Array.IndexOf(CClient.SeverityNames, lFields[0].Trim()));
 			lRecord.AddPropertyValue(CClient.LOGFLD_MessageComponent, lFields[1]);
 			lRecord.AddPropertyValue(CClient.LOGFLD_MessageComponentSession,

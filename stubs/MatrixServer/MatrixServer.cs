@@ -145,6 +145,8 @@ namespace MatrixServer
 				{
 					// progress of a request goes to that request's caller alone, under its own id
 					CStdMessage lProgress = CStdMessage.Deserialize(lMsg);
+					lProgress.Type = lMsg.Type;
+					lProgress.Category = lMsg.Category;
 					CRequest lRequest;
 					if (mRequests.TryGetValue(lProgress.Root.FindPropertyV("RequestID").DC.GetLongValue(), out lRequest))
 					{
