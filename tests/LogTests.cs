@@ -86,6 +86,9 @@ namespace Tests
 			{
 				Monitor.FormLog lWindow = new Monitor.FormLog();
 				lWindow.Show();
+				// its system info handler runs on this thread too, while the Log window waits for its session
+				Monitor.FormComponents lComponents = new Monitor.FormComponents();
+				lComponents.Show();
 				DataTable lTable = Field<DataTable>(lWindow, "dataTableLog");
 				StatusBarPanel lStatus = Field<StatusBarPanel>(lWindow, "statusBarPanelStatus");
 				Process lServer = StartLogServer();
@@ -111,6 +114,7 @@ namespace Tests
 
 				StopLogServer(lServer);
 				MatrixFixture.WaitFor(() => lStatus.Text == "Connection lost");
+				lComponents.Close();
 				lWindow.Close();
 			}
 		}

@@ -115,10 +115,17 @@ namespace braroria.matrix
     /// <summary>
     /// Control.Invoke waits until the UI thread has run the delegate, so this call blocks the
     /// caller for that long.
+    /// Only a blocking handler, on a thread of its own, waits so. A non-blocking one runs on the
+    /// message thread, which must never wait for a window's thread (that thread may be waiting for
+    /// a result the message thread has yet to deliver), so BeginInvoke queues the delegate; the
+    /// control's thread still runs the messages in the order they came.
     /// </summary>
     public override void ProcessMessage(CMessage aMsg, CAddress aSender)
     { // Вызываем делегат в режиме синхронизации с потоком контрола.
-      mControl.Invoke(new ProcessHandle(mHandle), new object[] { aMsg, aSender });
+      if (IsBlocking())
+        mControl.Invoke(new ProcessHandle(mHandle), new object[] { aMsg, aSender });
+      else
+        mControl.BeginInvoke(new ProcessHandle(mHandle), new object[] { aMsg, aSender });
     }
 
     Control mControl;
