@@ -114,6 +114,11 @@ namespace Tests
 
 				StopLogServer(lServer);
 				MatrixFixture.WaitFor(() => lStatus.Text == "Connection lost");
+
+				// a new start reopens the session; its 2 records leave 2 of the 3 rows
+				lServer = StartLogServer();
+				MatrixFixture.WaitFor(() => lStatus.Text == "Connected" && lTable.Rows.Count == 2);
+				StopLogServer(lServer);
 				lComponents.Close();
 				lWindow.Close();
 			}

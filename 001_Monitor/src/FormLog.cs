@@ -413,13 +413,13 @@ namespace Monitor
 
                     // The server holds fewer records than the table, so the oldest rows are
                     // dropped and the rest renumbered. For example, if the first RecordID is 1,
-                    // there are 10 rows and 7 records, the cut is 1 + 10 - 7 = 4. Rows with a
+                    // there are 11 rows and 7 records, the cut is 1 + 11 - 7 - 1 = 4. Rows with a
                     // RecordID above 4 are kept and renumbered from 5 upward.
                     if (dataTableLog.Rows.Count > aRecordsNumber)
                     {
                         // Shrink the table
                         int RecordID = Convert.ToInt32(dataTableLog.Rows[0][dataColumnRecordID]) 
-                            + dataTableLog.Rows.Count - (int)aRecordsNumber;
+                            + dataTableLog.Rows.Count - (int)aRecordsNumber - 1;
                         DataRow[] Rows = dataTableLog.Select("RecordID > '" + RecordID + "'");
 
                         // Clear runs after Select, so the selected DataRow objects are still held
