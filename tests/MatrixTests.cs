@@ -43,6 +43,29 @@ namespace Tests
 		}
 
 		[Fact]
+		public void AHandlerThatThrowsLeavesTheOtherHandlersAndStopUnharmed()
+		{
+			int lCount = 0;
+			CMessage lType = new CStdMessage("Throwing");
+			Guid lInline = CMatrixSubsystem.Subscribe(lType, (aMsg, aSender) => { throw new InvalidOperationException("inline"); });
+			Guid lOwnThread = CMatrixSubsystem.Subscribe(lType, (aMsg, aSender) => { throw new InvalidOperationException("own thread"); },
+				CMatrixSubsystem.ESubscriptionType.Message, true);
+			Guid lCounting = CMatrixSubsystem.Subscribe(lType, (aMsg, aSender) => Interlocked.Increment(ref lCount));
+
+			Assert.True(CMatrixSubsystem.SendToMe(new CStdMessage("Throwing")));
+			MatrixFixture.WaitFor(() => lCount == 1);
+			Thread.Sleep(500);
+			// no handler is left counted as running, so Stop need not wait for one
+			Stopwatch lStop = Stopwatch.StartNew();
+			CMatrixSubsystem.Stop();
+			Assert.True(lStop.ElapsedMilliseconds < 4000, "Stop took " + lStop.ElapsedMilliseconds + " ms");
+			CMatrixSubsystem.Start("Tests", "9.9");
+			MatrixFixture.WaitForStart();
+			foreach (Guid lID in new[] { lInline, lOwnThread, lCounting })
+				CMatrixSubsystem.Unsubscribe(lID);
+		}
+
+		[Fact]
 		public void RequestsReachTheRegisteredMethodOrFail()
 		{
 			CMatrixSubsystem.RegisterMethod("Echo", (aIn, aOut, aError) =>

@@ -296,6 +296,9 @@ namespace braroria.matrix
           return false;
 
         IDictionaryEnumerator e = ((Hashtable)mHandlers[aMsg.GetFullType()]).GetEnumerator();
+        // The walk goes over the table as it is now: a copy takes its place, so a handler that
+        // subscribes or unsubscribes while it runs changes the copy and not the table walked.
+        mHandlers[aMsg.GetFullType()] = ((Hashtable)mHandlers[aMsg.GetFullType()]).Clone();
         int n = 0;
         while (e.MoveNext())
         {
@@ -315,7 +318,16 @@ namespace braroria.matrix
           { // Обработчик вызывается без блокировок. Вызываем его непосредственно.
             // Runs while the lock is held: the handler must not wait on another thread that needs
             // this processor's lock.
-            h.ProcessMessage(aMsg, aSender);
+            // A handler that throws is traced; the count still goes down and the other handlers
+            // still get the message.
+            try
+            {
+              h.ProcessMessage(aMsg, aSender);
+            }
+            catch (Exception E)
+            {
+              CMatrixSubsystem.Trace("!!! Exception: " + E.ToString());
+            }
             DecProcCounter();
           }
 
@@ -367,11 +379,19 @@ namespace braroria.matrix
       /// <summary>
       /// A handler thread that starts after StopEvent was set skips the handler, but still
       /// decrements so the count stays balanced.
+      /// So does one whose handler throws: it is traced and does not end the process.
       /// </summary>
       public void Execute()
       {
-        if (!mProcessor.StopEvent.WaitOne(0, true))
-          mHandler.ProcessMessage(mMessage, mSender);
+        try
+        {
+          if (!mProcessor.StopEvent.WaitOne(0, true))
+            mHandler.ProcessMessage(mMessage, mSender);
+        }
+        catch (Exception E)
+        {
+          CMatrixSubsystem.Trace("!!! Exception: " + E.ToString());
+        }
 
         mProcessor.DecProcCounter();
       }
