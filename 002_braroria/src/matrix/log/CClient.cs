@@ -86,7 +86,7 @@ namespace braroria.matrix.log
       if (CMatrixSubsystem.SynchRequest(mLogServerName, METHOD_LOG_OpenSession, lParams, ref lOutPar, ref outError,
         																mLogObjectName, CMatrixSubsystem.DefaultTimeoutMs, TPriority.PRIORITY_HIGHEST))
 			{
-				lock (mSession)
+				lock (mSessionLock)
 				{
 					mSession = lOutPar.FindPropertyV(PARAM_LOG_Handle).DC.GetStringValue();
 					// The initial record count is reported through the same notification path,
@@ -111,7 +111,7 @@ namespace braroria.matrix.log
 		//
     public void CloseSession()
     {
-			lock (mSession)
+			lock (mSessionLock)
 			{
 	      // An empty handle means no session is open, so closing twice sends nothing.
 	      if (mSession.Length > 0)
@@ -129,7 +129,7 @@ namespace braroria.matrix.log
 
     public bool IsOpen()
     {
-			lock (mSession)
+			lock (mSessionLock)
 				return mSession.Length > 0;
     }
 
@@ -175,6 +175,8 @@ namespace braroria.matrix.log
 
     // state
     private string mSession = ""; // session handle
+    // Guards mSession; the handle itself is replaced, and the empty string is shared by all.
+    private object mSessionLock = new object();
     private Guid mNotifMessageID = Guid.Empty;
     private string mMessageIDs = "";
     private string mSeverities = "";
@@ -192,13 +194,15 @@ namespace braroria.matrix.log
       {
         if (mWhenNotification != null) 
         {
-          // With no control the callback runs on the calling thread. With a control, Invoke
-          // marshals it to the UI thread and blocks until it finishes, while this lock is held.
+          // With no control the callback runs on the calling thread. With a control, BeginInvoke
+          // queues it for the UI thread in the order the notifications came, and nothing waits
+          // for it: neither this lock nor the message thread, which may owe the UI thread the
+          // result of a Fetch.
           if (mEventControl == null)
             mWhenNotification(aCount, aRecord);
           else 
           {
-            mEventControl.Invoke(new EventNotification(mWhenNotification), new object [] { aCount, aRecord });
+            mEventControl.BeginInvoke(new EventNotification(mWhenNotification), new object [] { aCount, aRecord });
           }
         }
       }
