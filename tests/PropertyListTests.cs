@@ -40,18 +40,34 @@ namespace Tests
 			lRoot.AddProperty("date", "Date").DC.SetDateTimeValue(lTime);
 			lRoot.AddProperty("uid", "Uid").DC.SetStringValue(lUid.ToString());
 			lRoot.AddBranch("Level1").AddBranch("Level2").AddPropertyValue("Leaf", "deep");
+			// a local time, on a clock away from UTC, comes back as the same local time
+			DateTime lLocalTime = new DateTime(2021, 5, 6, 7, 8, 9, 123, DateTimeKind.Local);
+			lRoot.AddProperty("date", "LocalDate").DC.SetDateTimeValue(lLocalTime);
 
-			CPropertyList lCopy = SaveAndRestore(lRoot);
+			string lZone = Environment.GetEnvironmentVariable("TZ");
+			Environment.SetEnvironmentVariable("TZ", "Asia/Tokyo");
+			TimeZoneInfo.ClearCachedData();
+			CPropertyList lCopy;
+			try
+			{
+				lCopy = SaveAndRestore(lRoot);
+				Assert.Equal(lTime.ToLocalTime(), lCopy.GetProperty("Date").DC.GetDateTimeValue());
+				Assert.Equal(lLocalTime, lCopy.GetProperty("LocalDate").DC.GetDateTimeValue());
+			}
+			finally
+			{
+				Environment.SetEnvironmentVariable("TZ", lZone);
+				TimeZoneInfo.ClearCachedData();
+			}
 
 			Assert.Equal("branch", lCopy.GetType());
-			Assert.Equal(9, lCopy.Count());
+			Assert.Equal(10, lCopy.Count());
 			Assert.Equal("void", lCopy.GetProperty("Void").GetType());
 			Assert.Equal(-42, lCopy.GetProperty("Long").DC.GetLongValue());
 			Assert.Equal(1L << 40, lCopy.GetProperty("Int64").DC.GetInt64Value());
 			Assert.True(lCopy.GetProperty("Bool").DC.GetBoolValue());
 			Assert.Equal(2.5, lCopy.GetProperty("Double").DC.GetDoubleValue());
 			Assert.Equal("text", lCopy.GetProperty("String").DC.GetStringValue());
-			Assert.Equal(lTime.ToLocalTime(), lCopy.GetProperty("Date").DC.GetDateTimeValue());
 			Assert.Equal(lUid, lCopy.GetGuidValue("Uid"));
 			Assert.Equal("deep", lCopy.GetProperty("Level1").GetProperty("Level2").GetProperty("Leaf").DC.GetStringValue());
 		}

@@ -426,16 +426,15 @@ namespace braroria.pl
 
         public override void Save(CBuffer aBuf)
         {
-            // Stored as milliseconds since 1970-01-01 with the kind ignored; sub-millisecond
-            // precision is lost.
-            aBuf.Add((mValue.Ticks - TicksBefore19700101) / NanosecondsInMillisecond);
+            // Stored as milliseconds since 1970-01-01 UTC, which Restore reads back; a local or
+            // unspecified time is converted first. Sub-millisecond precision is lost.
+            aBuf.Add((mValue.ToUniversalTime().Ticks - TicksBefore19700101) / NanosecondsInMillisecond);
         }
 
         public override void Restore(byte[] aBuf, ref int outPos)
         {
             long _TicksFrom1970 = RestoreInt64(aBuf, ref outPos);
-            // The value read back is treated as UTC and converted to local time, so a local time
-            // that was saved moves by the UTC offset.
+            // The value read back is UTC and is converted to local time.
             mValue = new DateTime(_TicksFrom1970 * NanosecondsInMillisecond + TicksBefore19700101).ToLocalTime();
         }
 
