@@ -40,6 +40,7 @@ namespace Tests
 			lForm.ClientSize = new Size(300, 200);
 			lPainter.GetTableStyle().GridColumnStyles[1].Width = 77;
 			lOwner.Dispose();
+			Assert.True(lSaver.IsDisposed);
 			Assert.True(File.Exists(lFile));
 			string lText = File.ReadAllText(lFile);
 			Assert.Contains("[Test 1.FormTest]", lText);
@@ -48,7 +49,7 @@ namespace Tests
 			Form lOwner2 = new Form();
 			CControlSaver lSaver2 = new CControlSaver(lOwner2, lFile);
 			Form lForm2 = MakeWindow(out lGrid, out lPainter);
-			new CPositionSaver(lForm2.Text, lForm2, lSaver2);
+			CPositionSaver lPositionSaver = new CPositionSaver(lForm2.Text, lForm2, lSaver2);
 			lPainter.Register(lForm2.Text, lSaver2);
 			lForm2.Show();
 			Assert.Equal(new Point(120, 130), lForm2.Location);
@@ -56,7 +57,11 @@ namespace Tests
 			Assert.Equal(77, lPainter.GetTableStyle().GridColumnStyles[1].Width);
 			lForm.Dispose();
 			lForm2.Dispose();
+			Assert.True(lPositionSaver.IsDisposed && lPainter.IsDisposed);
 			lOwner2.Dispose();
+
+			// a grid with no data source yet still gets a painter
+			Assert.Equal("", new CGridPainter(new DataGrid()).GetTableStyle().MappingName);
 		}
 	}
 }

@@ -38,6 +38,7 @@ namespace braroria
             // Save runs only from Dispose(true), so a saver that is never disposed writes nothing.
             if (disposing)
                 Save();
+            base.Dispose(disposing);
         }
 
         public CControlSaver(Control aParent, string aIniFileName) : base(aParent, aIniFileName)
@@ -136,6 +137,7 @@ namespace braroria
         {
             if (disposing)
                 mSaver.Deregister(mControl);
+            base.Dispose(disposing);
         }
 
         public CSelfSaveControl(CControlSaver aSaver, Control aControl)

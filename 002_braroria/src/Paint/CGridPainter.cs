@@ -61,8 +61,9 @@ namespace braroria.Paint
             else
             {
                 // Our mDataGrid SHOW column values, not refs to columns; 
-                // so, we turn BACK to not using special column styles
-                mTableStyle.MappingName = mDataGrid.DataSource.GetType().Name;
+                // so, we turn BACK to not using special column styles; a grid with no data source yet
+                // gets an empty mapping name
+                mTableStyle.MappingName = mDataGrid.DataSource == null ? "" : mDataGrid.DataSource.GetType().Name;
             };
 
             //
@@ -270,11 +271,20 @@ namespace braroria.Paint
         /// </summary>
         protected override void Dispose(bool disposing)
         {
-            // Only deregisters from the saver.
+            // Deregisters from the saver, releases the row brushes and then the control itself.
             if (disposing && mSaver != null)
             {
                 mSaver.Deregister(mDataGrid);
             };
+            if (disposing)
+            {
+                foreach (CBrushSet lBrush in new CBrushSet[] { NormalRowBrushSet, NormalRowBrushSet2, CurrentRowBrushSet })
+                {
+                    lBrush.ForeBrush.Dispose();
+                    lBrush.BackBrush.Dispose();
+                };
+            };
+            base.Dispose(disposing);
         }
 
 
@@ -292,7 +302,7 @@ namespace braroria.Paint
         }
 		/// <summary>
 		/// Default row colours; they are public fields, so they can be replaced before the grid is
-		/// painted.
+		/// painted. Disposing the painter disposes the brushes of the sets it holds then.
 		/// </summary>
 		public CBrushSet NormalRowBrushSet=new CBrushSet(SystemColors.WindowText, Color.Silver);
 		public CBrushSet NormalRowBrushSet2=new CBrushSet(SystemColors.WindowText, Color.LightGray);
