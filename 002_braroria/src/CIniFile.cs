@@ -71,59 +71,59 @@ namespace braroria
 
             try
             {
-                StreamReader sr = File.OpenText(mFileName);
-
-                while (true)
+                // The reader is closed on an error too, so the file is not left locked.
+                using (StreamReader sr = File.OpenText(mFileName))
                 {
-                    string _Line = sr.ReadLine();
+                    while (true)
+                    {
+                        string _Line = sr.ReadLine();
                     
-                    if (_Line == null)
-                        break;
+                        if (_Line == null)
+                            break;
 
-                    _Line = _Line.Trim();
+                        _Line = _Line.Trim();
 
-                    if (_Line.Length == 0)
-                        continue;
-
-                    // Only lines starting with "//" are comments; "#" or ";" lines are read as
-                    // variables.
-                    if (_Line.Length >= 2)
-                        if (_Line.Substring(0, 2) == "//")
+                        if (_Line.Length == 0)
                             continue;
 
-                    if (_Line[0] == '[')
-                    {
-                        int _EndIndex = _Line.IndexOf(']');
+                        // Only lines starting with "//" are comments; "#" or ";" lines are read as
+                        // variables.
+                        if (_Line.Length >= 2)
+                            if (_Line.Substring(0, 2) == "//")
+                                continue;
 
-                        // A header without "]" or written as "[]" is ignored, and following lines
-                        // stay in the previous section.
-                        if (_EndIndex > 0)
-                            _Section = GetSection(_Line.Substring(1, _EndIndex - 1));
-                    }
-                    else
-                    {
-                        string _Var = "";
-                        string _Value = "";
-
-                        int _SepIndex = _Line.IndexOf('=');
-
-                        // A line starting with "=" gives index 0 and falls through to the else
-                        // branch, so the whole line becomes the name; the check below drops only a
-                        // lone "=".
-                        if (_SepIndex > 0)
+                        if (_Line[0] == '[')
                         {
-                            _Var = _Line.Substring(0, _SepIndex).Trim();
-                            _Value = _Line.Substring(_SepIndex + 1).Trim();
+                            int _EndIndex = _Line.IndexOf(']');
+
+                            // A header without "]" or written as "[]" is ignored, and following lines
+                            // stay in the previous section.
+                            if (_EndIndex > 0)
+                                _Section = GetSection(_Line.Substring(1, _EndIndex - 1));
                         }
                         else
-                            _Var = _Line;
+                        {
+                            string _Var = "";
+                            string _Value = "";
 
-                        if (_Var.Length > 0 && _Var != "=")
-                            _Section.SetVar(_Var, _Value);
+                            int _SepIndex = _Line.IndexOf('=');
+
+                            // A line starting with "=" gives index 0 and falls through to the else
+                            // branch, so the whole line becomes the name; the check below drops only a
+                            // lone "=".
+                            if (_SepIndex > 0)
+                            {
+                                _Var = _Line.Substring(0, _SepIndex).Trim();
+                                _Value = _Line.Substring(_SepIndex + 1).Trim();
+                            }
+                            else
+                                _Var = _Line;
+
+                            if (_Var.Length > 0 && _Var != "=")
+                                _Section.SetVar(_Var, _Value);
+                        }
                     }
                 }
-
-                sr.Close();
             }
             catch (Exception e)
             {
@@ -146,42 +146,42 @@ namespace braroria
         {
             try
             {
-                StreamWriter sw = File.CreateText(aFileName);
-
-                string _LineSep = new string('/', 70);
-
-                sw.WriteLine(_LineSep);
-                sw.WriteLine("// ** Auto created file - don't change it manually **");
-                sw.WriteLine(_LineSep);
-
-                IDictionaryEnumerator _SectionEnum = mSections.GetEnumerator();
-
-                while (_SectionEnum.MoveNext())
+                // The writer is closed on an error too; a failure while closing is caught below.
+                using (StreamWriter sw = File.CreateText(aFileName))
                 {
-                    Hashtable _Section = (Hashtable)_SectionEnum.Value;
+                    string _LineSep = new string('/', 70);
 
-                    // Empty sections are not written, so a section created only by GetSection
-                    // disappears on the next load.
-                    if (_Section.Count > 0)
+                    sw.WriteLine(_LineSep);
+                    sw.WriteLine("// ** Auto created file - don't change it manually **");
+                    sw.WriteLine(_LineSep);
+
+                    IDictionaryEnumerator _SectionEnum = mSections.GetEnumerator();
+
+                    while (_SectionEnum.MoveNext())
                     {
-                        sw.WriteLine(_SectionEnum.Key);
+                        Hashtable _Section = (Hashtable)_SectionEnum.Value;
 
-                        IDictionaryEnumerator _VarEnum = _Section.GetEnumerator();
-
-                        while (_VarEnum.MoveNext())
+                        // Empty sections are not written, so a section created only by GetSection
+                        // disappears on the next load.
+                        if (_Section.Count > 0)
                         {
-                            string _Value = _VarEnum.Value.ToString();
+                            sw.WriteLine(_SectionEnum.Key);
 
-                            // Empty values are written as a bare name, which Load reads back as a
-                            // name with an empty value.
-                            sw.WriteLine(_VarEnum.Key + (_Value.Length == 0 ? "" : "=" + _Value));
+                            IDictionaryEnumerator _VarEnum = _Section.GetEnumerator();
+
+                            while (_VarEnum.MoveNext())
+                            {
+                                string _Value = _VarEnum.Value.ToString();
+
+                                // Empty values are written as a bare name, which Load reads back as a
+                                // name with an empty value.
+                                sw.WriteLine(_VarEnum.Key + (_Value.Length == 0 ? "" : "=" + _Value));
+                            }
+
+                            sw.WriteLine("");
                         }
-
-                        sw.WriteLine("");
                     }
                 }
-
-                sw.Close();
             }
             catch (Exception e)
             {
