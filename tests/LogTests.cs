@@ -118,7 +118,21 @@ namespace Tests
 				// a new start reopens the session; its 2 records leave 2 of the 3 rows
 				lServer = StartLogServer();
 				MatrixFixture.WaitFor(() => lStatus.Text == "Connected" && lTable.Rows.Count == 2);
+
+				// rows that are first painted once the server has gone show the failed fetch
+				lWindow.Hide();
+				// the hidden window's button takes no click, so its handler is called
+				typeof(Monitor.FormLog).GetMethod("buttonRefresh_Click", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(lWindow, new object[] { null, EventArgs.Empty });
+				MatrixFixture.WaitFor(() => lTable.Rows.Count == 2 && lTable.Select("ID IS NULL").Length == 2);
 				StopLogServer(lServer);
+				MatrixFixture.WaitFor(() => lStatus.Text == "Connection lost");
+				lWindow.Show();
+				MatrixFixture.WaitFor(() =>
+				{
+					lWindow.Refresh();
+					return lTable.Select("ID IS NULL").Length == 0;
+				});
+				Assert.Contains(LogServerName, lStatus.Text);
 				lComponents.Close();
 				lWindow.Close();
 			}

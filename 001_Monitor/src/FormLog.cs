@@ -58,8 +58,14 @@ namespace Monitor
         public void SetConnectionStatus(string aMsg, int aIconIndex)
         {
             statusBarPanelStatus.Text = aMsg;
-            statusBarPanelStatus.Icon = Icon.FromHandle(((Bitmap)imageListStates.Images[aIconIndex]).GetHicon());
+            // Each state's icon is made once, so a status change creates no new icon handle.
+            if (mStatusIcons[aIconIndex] == null)
+                mStatusIcons[aIconIndex] = Icon.FromHandle(((Bitmap)imageListStates.Images[aIconIndex]).GetHicon());
+            statusBarPanelStatus.Icon = mStatusIcons[aIconIndex];
         }
+
+        // One icon for each image of imageListStates: connected, failed and busy.
+        private Icon[] mStatusIcons = new Icon[3];
 
         void OpenSession()
         {
@@ -273,7 +279,11 @@ namespace Monitor
                         CPropertyList Records = 
                             mLogClient.Fetch(FirstRecord, LastRecord - FirstRecord + 1, ref Error);
                         mFormLog.FillData(FirstRecord, LastRecord, Records);
-                        mFormLog.SetConnectionStatus("Connected", 0);
+                        // A failed fetch shows the server's error, not "Connected".
+                        if (Error.Ok())
+                            mFormLog.SetConnectionStatus("Connected", 0);
+                        else
+                            mFormLog.SetConnectionStatus(Error.ErrorMessage, 1);
 
                         // See where current focus had gone
                         mDataGrid.DataSource = mTable;
@@ -487,7 +497,7 @@ namespace Monitor
 
                 // Rows in the requested range that the server did not return get ID 0. They are
                 // then no longer DBNull, so SupplyRecord will not fetch them again.
-                if (CurrentRow < aLastRecord)
+                if (CurrentRow <= aLastRecord)
                     for (int Count = CurrentRow; Count <= aLastRecord && Count < dataTableLog.Rows.Count; Count++)
                         dataTableLog.Rows[Count][dataColumnID] = 0;
             }
