@@ -361,10 +361,10 @@ namespace Monitor
                 new CEventComponentComponentStateChanged(aMsg);
             ComponentEvent.Deserialize();
 
-            // Only state changes of the log server matter here. Any state other than 222 closes
-            // the session.
+            // Only state changes of the log server matter here. Any state other than Initialized
+            // closes the session.
             if (ComponentEvent.ComponentDesc.Name == LOG_SERVER_NAME)
-                if (ComponentEvent.NewState == 222)
+                if (ComponentEvent.NewState == (int)TComponentState.STATE_INITIALIZED)
                 {
                     // Skips reopening when a session is already open, so a repeated start event
                     // does not reset the filters.
@@ -483,10 +483,10 @@ namespace Monitor
                     DataRow TableRow = dataTableLog.Rows[CurrentRow++];
                     TableRow[dataColumnHost] = Record.FindPropertyV("Host").DC.GetStringValue();
                     TableRow[dataColumnComponent] = Record.FindPropertyV("Component").DC.GetStringValue();
-                    int SeverityIndex = (int)Record.FindPropertyV("Severity").DC.GetLongValue();
-                    // Severities outside 0 to 3 keep the row's current text, normally "Unknown".
+                    int SeverityIndex = Record.FindPropertyV("Severity").DC.GetLongValue();
+                    // Other severities keep the row's current text, normally "Unknown".
                     // That row then gets the unknown icon and gray colouring.
-                    if (SeverityIndex >= 0 && SeverityIndex <= 3)
+                    if (SeverityIndex >= (int)TSeverities.LOG_INFO && SeverityIndex <= (int)TSeverities.LOG_ERROR)
                         TableRow[dataColumnSeverity] = CClient.SeverityNames[SeverityIndex];
                     TableRow[dataColumnID] = Record.FindPropertyV("ID").DC.GetLongValue();
                     TableRow[dataColumnText] = Record.FindPropertyV("Text").DC.GetStringValue();

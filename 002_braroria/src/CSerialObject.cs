@@ -101,13 +101,12 @@ namespace braroria
 
             fixed (byte* b = &aBuf[outPos])
             {
-                // The TTime layout must match the bytes that were written; Type 0 means UTC,
-                // anything else Local.
+                // The TTime layout must match the bytes that were written.
                 outPos += sizeof(TTime);
                 _Time = *((TTime*)b);
             }
 
-            return new DateTime(_Time.Year, _Time.Month, _Time.Day, _Time.Hour, _Time.Minute, _Time.Second, _Time.Millisecond, (_Time.Type == 0 ? DateTimeKind.Utc : DateTimeKind.Local));
+            return new DateTime(_Time.Year, _Time.Month, _Time.Day, _Time.Hour, _Time.Minute, _Time.Second, _Time.Millisecond, (_Time.Type == TTimeType.UTC_TIME ? DateTimeKind.Utc : DateTimeKind.Local));
         }
     }
 }

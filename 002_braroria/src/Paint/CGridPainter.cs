@@ -163,8 +163,7 @@ namespace braroria.Paint
         // в какоё либо строке в таблице.
         void dataGrid_OnKeyPress(object sender, KeyPressEventArgs e)
         {
-            // 13 is the carriage-return code sent by the Enter key.
-            if (e.KeyChar == 13)
+            if (e.KeyChar == (char)Keys.Enter)
             {
                 if (EventHandler_ExecuteCurrentRow != null)
                 {

@@ -416,10 +416,6 @@ namespace braroria.pl
 
     public class CDateTimeDataContainer : CDataContainer
     {
-        /// <summary>
-        /// .NET ticks are 100 ns, so 10000 ticks make one millisecond.
-        /// </summary>
-        static long NanosecondsInMillisecond = 10000;
         static long TicksBefore19700101 = new DateTime(1970, 1, 1).Ticks;
 
         public override string GetType() { return TypeDate; }
@@ -428,14 +424,14 @@ namespace braroria.pl
         {
             // Stored as milliseconds since 1970-01-01 UTC, which Restore reads back; a local or
             // unspecified time is converted first. Sub-millisecond precision is lost.
-            aBuf.Add((mValue.ToUniversalTime().Ticks - TicksBefore19700101) / NanosecondsInMillisecond);
+            aBuf.Add((mValue.ToUniversalTime().Ticks - TicksBefore19700101) / TimeSpan.TicksPerMillisecond);
         }
 
         public override void Restore(byte[] aBuf, ref int outPos)
         {
             long _TicksFrom1970 = RestoreInt64(aBuf, ref outPos);
             // The value read back is UTC and is converted to local time.
-            mValue = new DateTime(_TicksFrom1970 * NanosecondsInMillisecond + TicksBefore19700101).ToLocalTime();
+            mValue = new DateTime(_TicksFrom1970 * TimeSpan.TicksPerMillisecond + TicksBefore19700101).ToLocalTime();
         }
 
         /// <summary>

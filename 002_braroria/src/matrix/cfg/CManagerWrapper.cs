@@ -121,8 +121,7 @@ namespace braroria.matrix.cfg
         /// <returns>true, если запрос выполнен удачно</returns> 
         public bool Browse(string aPath, ref CPropertyList outList, ref CError outError)
         {
-            // 100000 ms is the 100 s default shared by every convenience overload in this class.
-            return Browse(aPath, 100000, ref outList, ref outError);
+            return Browse(aPath, CMatrixSubsystem.DefaultTimeoutMs, ref outList, ref outError);
         }
 
         /// <summary>
@@ -176,7 +175,7 @@ namespace braroria.matrix.cfg
         public bool GetItem(string aPath, string aDefaultValue, string aDesc, 
                             ref string outValue, ref CError outError)
         {
-            return GetItem(aPath, aDefaultValue, aDesc, 100000, ref outValue, ref outError);
+            return GetItem(aPath, aDefaultValue, aDesc, CMatrixSubsystem.DefaultTimeoutMs, ref outValue, ref outError);
         }
 
 
@@ -218,7 +217,7 @@ namespace braroria.matrix.cfg
         /// <returns>true, если запрос выполнен удачно</returns> 
         public bool SetItem(string aPath, string aValue, ref CError outError)
         {
-            return SetItem(aPath, aValue, 100000, ref outError);
+            return SetItem(aPath, aValue, CMatrixSubsystem.DefaultTimeoutMs, ref outError);
         }
 
         /// <summary>
@@ -250,7 +249,7 @@ namespace braroria.matrix.cfg
             // Errors are collected into a local and dropped, so this overload reports only success
             // or failure.
             CError outError = null;
-            return Remove(aPath, aIsRemoveItem, 100000, ref outError);
+            return Remove(aPath, aIsRemoveItem, CMatrixSubsystem.DefaultTimeoutMs, ref outError);
         }
 
         /// <summary>
@@ -260,7 +259,7 @@ namespace braroria.matrix.cfg
         /// <param name="outError">Ошибки вызова</param>
         public bool RemoveItem(string aPath, ref CError outError)
         {
-            return Remove(aPath, true, 100000, ref outError);
+            return Remove(aPath, true, CMatrixSubsystem.DefaultTimeoutMs, ref outError);
         }
 
         /// <summary>
@@ -279,7 +278,7 @@ namespace braroria.matrix.cfg
         /// <param name="outError">Ошибки вызова</param>
         public bool RemoveBranch(string aPath, ref CError outError)
         {
-            return Remove(aPath, false, 100000, ref outError);
+            return Remove(aPath, false, CMatrixSubsystem.DefaultTimeoutMs, ref outError);
         }
 
         /// <summary>
@@ -313,7 +312,7 @@ namespace braroria.matrix.cfg
         /// <param name="aPath">Путь к элементу</param>
         public bool CreateBranch(string aPath, ref CError outError)
         {
-            return CreateBranch(aPath, 100000, ref outError);
+            return CreateBranch(aPath, CMatrixSubsystem.DefaultTimeoutMs, ref outError);
         }
 
         /// <summary>
@@ -431,7 +430,7 @@ namespace braroria.matrix.cfg
            (string[] aNames, out CError[] outNameErrors,
             ref CError outError)
         {
-            return CheckNames(aNames, out outNameErrors, 100000, ref outError);
+            return CheckNames(aNames, out outNameErrors, CMatrixSubsystem.DefaultTimeoutMs, ref outError);
         }
 
 
