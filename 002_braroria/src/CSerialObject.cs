@@ -18,7 +18,7 @@ namespace braroria
             fixed (byte* b = &aBuf[outPos])
             {
                 outPos += 1;
-                return *((byte*)b);
+                return *b;
             }
         }
 

@@ -295,9 +295,7 @@ namespace braroria.matrix
 			// caller.
 			CPropertyList lResult = new CBranch();
 			CError lError = new CError();
-			string lTargetComID = aComponentName;
-			string lObjectPath = aObjectPath;
-			return SynchRequest(lTargetComID, aMethodName, aInParameters, ref lResult, ref lError, lObjectPath, DefaultTimeoutMs, TPriority.PRIORITY_NORMAL);
+			return SynchRequest(aComponentName, aMethodName, aInParameters, ref lResult, ref lError, aObjectPath, DefaultTimeoutMs, TPriority.PRIORITY_NORMAL);
 		}
 
     public static CAddress GetMasterAddress()

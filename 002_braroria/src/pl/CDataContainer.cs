@@ -105,7 +105,7 @@ namespace braroria.pl
 
         public override void Restore(byte[] aBuf, ref int outPos)
         {
-            SetStringValue((string)RestoreString(aBuf, ref outPos));
+            SetStringValue(RestoreString(aBuf, ref outPos));
         }
 
         public virtual string GetType(){return TypeVoid;}
@@ -177,7 +177,7 @@ namespace braroria.pl
 
         public override void Restore(byte[] aBuf, ref int outPos)
         {
-            mValue = (int)RestoreInt(aBuf, ref outPos);
+            mValue = RestoreInt(aBuf, ref outPos);
         }
 
         public override int GetLongValue()
@@ -188,7 +188,7 @@ namespace braroria.pl
         public override void SetLongValue(int aValue)
         {
             // Int32 container; SetULongValue wraps values above int.MaxValue to negative ones.
-            mValue = (int)aValue;
+            mValue = aValue;
         }
 
         public override void SetULongValue(uint aValue)
@@ -247,7 +247,7 @@ namespace braroria.pl
 
         public override void SetLongValue(int aValue)
         {
-            mValue = (long)aValue;
+            mValue = aValue;
         }
 
         public override long GetInt64Value()
@@ -302,7 +302,7 @@ namespace braroria.pl
 
         public override void Restore(byte[] aBuf, ref int outPos)
         {
-            mValue = (double)RestoreDouble(aBuf, ref outPos);
+            mValue = RestoreDouble(aBuf, ref outPos);
         }
 
         public override int GetLongValue(){return (int)mValue;}

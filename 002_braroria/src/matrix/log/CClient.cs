@@ -202,7 +202,7 @@ namespace braroria.matrix.log
             mWhenNotification(aCount, aRecord);
           else 
           {
-            mEventControl.BeginInvoke(new EventNotification(mWhenNotification), new object [] { aCount, aRecord });
+            mEventControl.BeginInvoke(mWhenNotification, new object [] { aCount, aRecord });
           }
         }
       }
