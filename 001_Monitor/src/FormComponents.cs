@@ -136,7 +136,7 @@ namespace Monitor
 
 		private static CIndexSupplier	stIndexSupplier = new CIndexSupplier();
 		
-		private Guid mId_CMsgSystemInfo;
+		private Guid mId_CEventSysInfo;
 		private CIndexInstance mIndexInstance = new CIndexInstance(stIndexSupplier);
 
 		public FormComponents()
@@ -146,7 +146,7 @@ namespace Monitor
 			//
 			InitializeComponent();
 
-			mId_CMsgSystemInfo = CMatrixSubsystem.Subscribe(new CEventSysInfo(),
+			mId_CEventSysInfo = CMatrixSubsystem.Subscribe(new CEventSysInfo(),
 				new CControlMethodMessageHandler(new ProcessHandle(Handler_EventSysInfoChanged), this, false),
 				CMatrixSubsystem.ESubscriptionType.Event);
 
@@ -221,12 +221,12 @@ namespace Monitor
 						// StopTime is stored as display text, so it is rewritten into a form
 						// DateTime.Parse accepts, with '.' turned into '-' and the space into 'T'.
 						// This relies on the format Functions.DateToString produces.
-						DateTime lRem = DateTime.Parse(lRow[dataColumnStopTime].ToString().Replace(".", "-").Replace(" ", "T"));
+						DateTime lStopTime = DateTime.Parse(lRow[dataColumnStopTime].ToString().Replace(".", "-").Replace(" ", "T"));
 
 						// A row is dropped once its stop time is more than three minutes old; for
 						// example, a row stopped at 10:00:00 stays through 10:03:00 and is removed
 						// on the first refresh after that.
-						if (DateTime.Now.Ticks - lRem.Ticks > 3 * TimeSpan.TicksPerMinute)
+						if (DateTime.Now.Ticks - lStopTime.Ticks > 3 * TimeSpan.TicksPerMinute)
 						{
 							dataTableComponents.Rows.Remove(lRow);
 							// Removing the row moves the following rows up by one, so the index is
@@ -421,7 +421,7 @@ namespace Monitor
 		private void FormComponents_Closing(object sender, System.ComponentModel.CancelEventArgs e)
 		{
 			// Unsubscribing on close stops further status messages from reaching this form.
-			CMatrixSubsystem.Unsubscribe(mId_CMsgSystemInfo);
+			CMatrixSubsystem.Unsubscribe(mId_CEventSysInfo);
 		}
 	}
 }

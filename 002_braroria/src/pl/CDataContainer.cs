@@ -429,9 +429,9 @@ namespace braroria.pl
 
         public override void Restore(byte[] aBuf, ref int outPos)
         {
-            long _TicksFrom1970 = RestoreInt64(aBuf, ref outPos);
+            long _MillisecondsFrom1970 = RestoreInt64(aBuf, ref outPos);
             // The value read back is UTC and is converted to local time.
-            mValue = new DateTime(_TicksFrom1970 * TimeSpan.TicksPerMillisecond + TicksBefore19700101).ToLocalTime();
+            mValue = new DateTime(_MillisecondsFrom1970 * TimeSpan.TicksPerMillisecond + TicksBefore19700101).ToLocalTime();
         }
 
         /// <summary>
