@@ -36,7 +36,7 @@ namespace ConfigExample
 			while (e.MoveNext())
 				Console.WriteLine("  Browse Example: " + e.Key + (((CPropertyList)e.Value).GetType() == "branch" ? " (branch)" : " = " + ((CPropertyList)e.Value).DC.GetStringValue()));
 
-			lConfig.GetDescriptor("Example/Size", 100000, ref lValue, ref lError);
+			lConfig.GetDescriptor("Example/Size", CMatrixSubsystem.DefaultTimeoutMs, ref lValue, ref lError);
 			Console.WriteLine("GetDescriptor Example/Size: " + lValue);
 
 			CError[] lNameErrors;
